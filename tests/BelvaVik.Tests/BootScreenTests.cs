@@ -107,7 +107,8 @@ namespace BelvaVik.Tests
         [Fact]
         public void EscapeSkipsTheIntroOrClosesOnceTheGameRuns()
         {
-            var intro = Start(StandIn, poll: PressEscape, limit: 30);
+            var pressed = false;
+            var intro = Start(StandIn, poll: boot => { if (!pressed) PressEscape(boot); pressed = true; }, limit: 30);
             End(intro);
             Assert.False(intro.TimedOut);
             Assert.True(intro.Boot.GameStarted);
